@@ -1,4 +1,5 @@
 using System;
+using Intel.Manageability.AgentPresence;
 
 namespace SynoLor
 {

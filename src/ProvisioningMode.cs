@@ -1,0 +1,12 @@
+namespace SynoLor
+{
+    /// <summary>
+    /// Control mode the firmware was provisioned in.
+    /// </summary>
+    public enum ProvisioningMode
+    {
+        None,
+        ClientControlMode,
+        AdminControlMode
+    }
+}
