@@ -58,18 +58,19 @@ namespace SynoLor
         {
             get
             {
-                // The name must begin with "SBA", compared case-sensitively. Days must fit in a
+                // The name must begin with "SBA", compared case-sensitively. A null interval makes a
+                // one-shot alarm; otherwise days must fit in a
                 // UInt16 (0 to 65535), hours must be 0 to 23 and minutes 0 to 59. Only the year of
                 // NextAlarmTime is checked, against the current local year and 2037 inclusive, so
                 // an earlier moment in the current year still passes.
                 return (!String.IsNullOrEmpty(this.Name))
                   && this.Name.StartsWith(AlarmClockSettings.NamePrefix, StringComparison.InvariantCulture)
-                  && (this.AlarmInterval.Days >= 0)
+                  && (this.AlarmInterval == null || ((this.AlarmInterval.Days >= 0)
                   && (this.AlarmInterval.Days <= UInt16.MaxValue)
                   && (this.AlarmInterval.Hours >= 0)
                   && (this.AlarmInterval.Hours < 24)
                   && (this.AlarmInterval.Minutes >= 0)
-                  && (this.AlarmInterval.Minutes < 60)
+                  && (this.AlarmInterval.Minutes < 60)))
                   && (this.NextAlarmTime.Year >= DateTime.Now.Year)
                   && (this.NextAlarmTime.Year <= 2037);
             }
