@@ -1240,9 +1240,7 @@ namespace SynoLor
                 if (isAnyMissing)
                 {
                     StringBuilder realmsAsString = new StringBuilder();
-                    // The message lists the realms the firmware has, not the ones that are
-                    // missing.
-                    fwRealms.ForEach(realm => realmsAsString.Append(" " + realm));
+                    missingRealms.ToList().ForEach(realm => realmsAsString.Append(" " + realm));
 
                     SbaLogger.Instance.Error(String.Format("Cannot set integration account -  realms are missing {0}", realmsAsString));
                     return Status.InsufficientPrivileges;
