@@ -15,11 +15,10 @@ namespace SynoLor.Tests
     /// </summary>
     public abstract class FirmwareTest
     {
-        protected const string AdminPassword = "Adm1n!Pass";
+        // The shortest and the longest strong passwords: 8 and 32 characters.
+        protected static readonly Credentials Admin = Cred("admin", "Adm1n!Pw");
 
-        protected static readonly Credentials Admin = Cred("admin", AdminPassword);
-
-        protected static readonly Credentials Sba = Cred("sba", "Sb@User42");
+        protected static readonly Credentials Sba = Cred("sba", "Sb@User42-with-thirty-two-chars!");
 
         protected FirmwareTest()
         {
