@@ -11,14 +11,11 @@ namespace SynoLor.Tests
     public class MachineTests : FirmwareTest
     {
         [Fact]
-        public void TheDefaultDeviceIsAnSbaAndVProMachine()
+        public void TheDefaultDeviceIsVPro()
         {
-            ISbaFwManager manager = SbaFwManagerFactory.Instance;
-            bool isSbaMachine;
+            // That it is an SBA machine, the factory's Sbt test shows.
             bool isVProMachine;
-            Assert.Equal(Status.Success, manager.IsSbaMachine(out isSbaMachine));
-            Assert.Equal(Status.Success, manager.IsVProMachine(out isVProMachine));
-            Assert.True(isSbaMachine);
+            Assert.Equal(Status.Success, SbaFwManagerFactory.Instance.IsVProMachine(out isVProMachine));
             Assert.True(isVProMachine);
         }
 
