@@ -163,7 +163,7 @@ namespace Intel.Manageability
     /// </summary>
     internal static class Firmware
     {
-        internal const string AdminUser = "admin";
+        private const string AdminUser = "admin";
         internal const uint ProvisionedState = 2;
         internal const uint ClientControlMode = 1;
 
@@ -221,7 +221,7 @@ namespace Intel.Manageability
             });
         }
 
-        internal static string ToPlainText(SecureString value)
+        private static string ToPlainText(SecureString value)
         {
             return new NetworkCredential(String.Empty, value).Password;
         }
