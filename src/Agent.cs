@@ -102,8 +102,8 @@ namespace SynoLor
         public override int GetHashCode()
         {
             // The hash uses the same three fields as Equals and leaves out State, so equal agents
-            // always hash alike.
-            return this.ApplicationName.GetHashCode()
+            // always hash alike; a null name hashes like an empty one.
+            return (this.ApplicationName ?? String.Empty).GetHashCode()
                 ^ this.HeartbeatTimeout.GetHashCode()
                 ^ this.StartupTimeout.GetHashCode();
         }

@@ -45,6 +45,7 @@ namespace SynoLor.Tests
             Agent agent = Agents(manager).Single();
             Assert.Equal(new Agent("SBAAgent", 60, 30), agent);
             Assert.Equal(AgentState.NotStarted, agent.State);
+            Assert.Single(new HashSet<Agent> { new Agent(null, 60, 30), new Agent(null, 60, 30) });
 
             Assert.Equal(Status.WsManInvalidInput, manager.CreateOrUpdateAgentDefinition(Sba, new Agent("SBAAgent-17-chars", 60, 30), false));
 
