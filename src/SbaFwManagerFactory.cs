@@ -58,17 +58,16 @@ namespace SynoLor
                     {
                         case Platform.Sbt:
                             SbaLogger.Instance.Info("ISbaFwManager Instance is SbtFwManager");
-                            // The manager must be assigned before IsSbt, which calls IsSbaMachine
-                            // through _instance.
-                            _instance = new SbtFwManager();
+                            // The manager is published only after IsSbt accepts it, so no caller
+                            // on the fast path gets a machine that fails the check, and a later
+                            // call probes again.
+                            ISbaFwManager sbtManager = new SbtFwManager();
                             Status st;
-                            if (!IsSbt(out st))
+                            if (!IsSbt(sbtManager, out st))
                             {
-                                // Clear the half-accepted manager so no caller gets a machine that
-                                // failed the check, and a later call probes again.
-                                _instance = null;
                                 throw new InvalidOperationException(st.ToString());
                             }
+                            _instance = sbtManager;
                             break;
                         case Platform.CloverTrail:
                             SbaLogger.Instance.Info("ISbaFwManager Instance is CloverTrail");
@@ -108,13 +107,13 @@ namespace SynoLor
         /// IsSbaMachine throws, the status is Success and the result is false, so the exception
         /// message becomes "Success".
         /// </summary>
-        private static bool IsSbt(out Status returnStatus)
+        private static bool IsSbt(ISbaFwManager manager, out Status returnStatus)
         {
             const bool retVal = false;
             try
             {
                 bool isSbaMachine = false;
-                Status st = _instance.IsSbaMachine(out isSbaMachine);
+                Status st = manager.IsSbaMachine(out isSbaMachine);
                 returnStatus = st;
                 if (st == Status.Success)
                 {
@@ -983,7 +982,10 @@ namespace SynoLor
                 try
                 {
                     // The native status is ignored; only the out flag decides.
-                    NativeMethods.MEI_IsAlarmClockSupported(ref supported);
+                    lock (MeiSyncObject)
+                    {
+                        NativeMethods.MEI_IsAlarmClockSupported(ref supported);
+                    }
                     Logger.Info("MEI supports Alarm Clock:" + supported);
                     return supported;
                 }
