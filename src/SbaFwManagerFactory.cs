@@ -599,7 +599,7 @@ namespace SynoLor
             {
                 // 16 is the longest application name the agent methods accept, the same limit
                 // enforced by the firmware manager.
-                if (sbaCred == null || !sbaCred.Ready || String.IsNullOrEmpty(applicationName) || applicationName.Length > 16)
+                if (sbaCred == null || !sbaCred.Ready || String.IsNullOrEmpty(applicationName) || applicationName.Length > Agent.MaxApplicationNameLength)
                 {
                     return Status.WsManInvalidInput;
                 }
@@ -625,7 +625,7 @@ namespace SynoLor
 
             public virtual Status StartPresence(Credentials sbaCred, string applicationName)
             {
-                if (sbaCred == null || !sbaCred.Ready || String.IsNullOrEmpty(applicationName) || applicationName.Length > 16)
+                if (sbaCred == null || !sbaCred.Ready || String.IsNullOrEmpty(applicationName) || applicationName.Length > Agent.MaxApplicationNameLength)
                 {
                     return Status.WsManInvalidInput;
                 }
@@ -641,7 +641,7 @@ namespace SynoLor
 
             public virtual Status ShutdownPresence(Credentials sbaCred, string applicationName)
             {
-                if (sbaCred == null || !sbaCred.Ready || string.IsNullOrEmpty(applicationName) || applicationName.Length > 16)
+                if (sbaCred == null || !sbaCred.Ready || string.IsNullOrEmpty(applicationName) || applicationName.Length > Agent.MaxApplicationNameLength)
                 {
                     return Status.WsManInvalidInput;
                 }
@@ -1317,7 +1317,7 @@ namespace SynoLor
 
                 // The firmware holds at most 5 SBA-named alarms. An existing name can still be
                 // updated when the list is full.
-                var areAllAlarmClockSettingsFilled = allAlarmClockSettings.Count == 5;
+                var areAllAlarmClockSettingsFilled = allAlarmClockSettings.Count == AlarmClockSettings.MaxAlarmClockSettings;
                 var isCurAlarmClockSettingsExist =
                     allAlarmClockSettings.Any(
                         alarmSettings =>
@@ -1509,7 +1509,7 @@ namespace SynoLor
                     () => GetAllAlarmClockSettingsUsingWsMan(out tmpAllAlarmClockSettings));
                 // On a failed read this filters the empty list and returns the failure status.
                 allAlarmClockSettings =
-                    tmpAllAlarmClockSettings.Where(ac => ac.Name.StartsWith("SBA", StringComparison.InvariantCulture)).ToList();
+                    tmpAllAlarmClockSettings.Where(ac => ac.Name.StartsWith(AlarmClockSettings.NamePrefix, StringComparison.InvariantCulture)).ToList();
                 return st;
             }
 
@@ -1564,7 +1564,7 @@ namespace SynoLor
 
             public Status DeleteAgent(Credentials sbaCred, string applicationName)
             {
-                if (sbaCred == null || !sbaCred.Ready || String.IsNullOrEmpty(applicationName) || applicationName.Length > 16)
+                if (sbaCred == null || !sbaCred.Ready || String.IsNullOrEmpty(applicationName) || applicationName.Length > Agent.MaxApplicationNameLength)
                 {
                     return Status.WsManInvalidInput;
                 }
@@ -1634,7 +1634,7 @@ namespace SynoLor
 
             public Status StartPresence(Credentials sbaCred, string applicationName)
             {
-                if (sbaCred == null || !sbaCred.Ready || String.IsNullOrEmpty(applicationName) || applicationName.Length > 16)
+                if (sbaCred == null || !sbaCred.Ready || String.IsNullOrEmpty(applicationName) || applicationName.Length > Agent.MaxApplicationNameLength)
                 {
                     return Status.WsManInvalidInput;
                 }
@@ -1689,7 +1689,7 @@ namespace SynoLor
 
             public Status ShutdownPresence(Credentials sbaCred, string applicationName)
             {
-                if (sbaCred == null || !sbaCred.Ready || string.IsNullOrEmpty(applicationName) || applicationName.Length > 16)
+                if (sbaCred == null || !sbaCred.Ready || string.IsNullOrEmpty(applicationName) || applicationName.Length > Agent.MaxApplicationNameLength)
                 {
                     return Status.WsManInvalidInput;
                 }
