@@ -109,7 +109,6 @@ namespace SynoLor
         /// </summary>
         private static bool IsSbt(ISbaFwManager manager, out Status returnStatus)
         {
-            const bool retVal = false;
             try
             {
                 bool isSbaMachine = false;
@@ -124,7 +123,7 @@ namespace SynoLor
             {
                 returnStatus = Status.Success;
             }
-            return retVal;
+            return false;
         }
 
         #region Base Class Definition
@@ -463,8 +462,7 @@ namespace SynoLor
                 var res = Int64.Parse(cpuInfo.ID, NumberStyles.AllowHexSpecifier);
                 //EAX contains most of the required CPU Feature bits & in a 32 bit foramt
 
-                var lowerBit = (int)res;
-                return lowerBit;
+                return (int)res;
             }
 
             /// <summary>
@@ -915,7 +913,7 @@ namespace SynoLor
                     CPUInfo curCPUInfo = GetCpuInfo();
                     if (curCPUInfo.ID != null && curCPUInfo.Name != null)
                     {
-                        string curCpuInfoAsString = String.Format("Cpu info(using windows api): ID={0} , Name={1} , Core={2}",  curCPUInfo.ID.ToString(), curCPUInfo.Name, curCPUInfo.core.ToString());
+                        string curCpuInfoAsString = String.Format("Cpu info(using windows api): ID={0} , Name={1} , Core={2}",  curCPUInfo.ID, curCPUInfo.Name, curCPUInfo.core);
                         Logger.Info(curCpuInfoAsString); 
                     }
                     else
@@ -1649,9 +1647,8 @@ namespace SynoLor
                 // True when any agent has this exact name.
                 var isCurAgentExist =
                     !allAgents.All(agent => (agent.ApplicationName != applicationName));
-                var isStartPresenceAvailable = isCurAgentExist;
 
-                if (isStartPresenceAvailable)
+                if (isCurAgentExist)
                 {
                     return WsmanRetryIfFail("StartPresenceUsingWsMan",
                         () => StartPresenceUsingWsMan(applicationName));
@@ -1703,9 +1700,8 @@ namespace SynoLor
 
                 var isAgentExist =
                     !allAgents.All(agent => (agent.ApplicationName != applicationName));
-                var isShutdownPresenceAvailable = isAgentExist;
 
-                if (isShutdownPresenceAvailable)
+                if (isAgentExist)
                 {
                     return WsmanRetryIfFail("ShutdownPresenceUsingWsMan",
                         () => ShutdownPresenceUsingWsMan(applicationName));
@@ -1997,9 +1993,7 @@ namespace SynoLor
                     allAlarmClockSettings.AddRange(from oa in alarmList.OptionalAlarms
                                                    .Where(oa => oa.StartTime != DateTime.MinValue)
                                                    let alarmInterval = new AlarmInterval(oa.Interval.Days, oa.Interval.Hours, oa.Interval.Minutes)
-                                                   select new { oa, alarmInterval }
-                                                       into tmp
-                                                       select new AlarmClockSettings(tmp.oa.StartTime, tmp.alarmInterval, tmp.oa.AlarmName));
+                                                   select new AlarmClockSettings(oa.StartTime, alarmInterval, oa.AlarmName));
                 }
                 catch (Exception ex)
                 {
