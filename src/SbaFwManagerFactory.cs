@@ -359,8 +359,8 @@ namespace SynoLor
 
                     if (smbiosFlags != null && smbiosFlags.Length >= IntelVproTableSize)
                     {
-                        var strbuilder = Encoding.ASCII.GetString(new[] { smbiosFlags[VPRO_SIG_LOCATION], smbiosFlags[VPRO_SIG_LOCATION + 1], smbiosFlags[VPRO_SIG_LOCATION + 2], smbiosFlags[VPRO_SIG_LOCATION + 3] });
-                        if (strbuilder.Equals("vPro"))
+                        var signature = Encoding.ASCII.GetString(new[] { smbiosFlags[VPRO_SIG_LOCATION], smbiosFlags[VPRO_SIG_LOCATION + 1], smbiosFlags[VPRO_SIG_LOCATION + 2], smbiosFlags[VPRO_SIG_LOCATION + 3] });
+                        if (signature.Equals("vPro"))
                         {
                             retVal = true;
                         }
@@ -2091,7 +2091,7 @@ namespace SynoLor
             /// </summary>
             private Status StartPresenceUsingWsMan(string applicationName)
             {
-                ThreadPool.QueueUserWorkItem(agent =>
+                ThreadPool.QueueUserWorkItem(state =>
                 {
                     try
                     {
