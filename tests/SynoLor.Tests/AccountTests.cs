@@ -13,7 +13,7 @@ using AclRealm = Intel.Manageability.ACL.Realm;
 namespace SynoLor.Tests
 {
     /// <summary>
-    /// Jobs 6, 7 and 10: the account checks, network time and the power package.
+    /// Tests for the account checks, network time and the power package.
     /// </summary>
     public class AccountTests : FirmwareTest
     {

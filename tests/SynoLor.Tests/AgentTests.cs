@@ -8,7 +8,7 @@ using Xunit;
 namespace SynoLor.Tests
 {
     /// <summary>
-    /// Jobs 11, 12 and 13: agent definitions, agent presence and the firmware event log.
+    /// Tests for agent definitions, agent presence and the firmware event log.
     /// </summary>
     public class AgentTests : FirmwareTest
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace SynoLor.Tests
 {
     /// <summary>
-    /// Jobs 8 and 9: the alarm clock and the upgrade of old alarm names.
+    /// Tests for the alarm clock and the upgrade of old alarm names.
     /// </summary>
     public class AlarmClockTests : FirmwareTest
     {

@@ -11,7 +11,7 @@ using AclRealm = Intel.Manageability.ACL.Realm;
 namespace SynoLor.Tests
 {
     /// <summary>
-    /// Jobs 3, 4 and 5: the firmware state, Enroll and UnConfigure.
+    /// Tests for the firmware state, Enroll and UnConfigure.
     /// </summary>
     public class EnrollTests : FirmwareTest
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace SynoLor.Tests
 {
     /// <summary>
-    /// Job 1: the manager for the platform.
+    /// Tests for the factory's choice of manager for the platform.
     /// </summary>
     public class FactoryTests : FirmwareTest
     {

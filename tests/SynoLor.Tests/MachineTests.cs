@@ -6,7 +6,7 @@ using Xunit;
 namespace SynoLor.Tests
 {
     /// <summary>
-    /// Job 2: the machine checks.
+    /// Tests for the machine checks.
     /// </summary>
     public class MachineTests : FirmwareTest
     {
